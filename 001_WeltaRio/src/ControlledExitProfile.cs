@@ -62,7 +62,7 @@ internal static class ControlledExitProfile{
   try{
    // The process ID and start ticks must both match, so a reused ID cannot pass. ExitCode is an
    // int, so the expected code is cast unchecked and compares as a negative value.
-   if(snapshot is null||!proof.Verified||!proof.CleanOrigin||!string.Equals(proof.ProfileDirectory,snapshot.Directory,StringComparison.OrdinalIgnoreCase)||proof.RequestedExitCode!=0xA5A5A501||proof.ObservedExitCode!=0xA5A5A501||!client.HasExited||client.ExitCode!=unchecked((int)0xA5A5A501)||client.Id!=proof.Pid||client.StartTime.Ticks!=proof.StartTicks||!string.Equals(Path.GetFullPath(expectedExe),proof.Executable,StringComparison.OrdinalIgnoreCase))return false;
+   if(snapshot is null||!proof.Verified||!proof.CleanOrigin||!string.Equals(proof.ProfileDirectory,snapshot.Directory,StringComparison.OrdinalIgnoreCase)||proof.RequestedExitCode!=OwnedJob.IntentionalExitCode||proof.ObservedExitCode!=OwnedJob.IntentionalExitCode||!client.HasExited||client.ExitCode!=unchecked((int)OwnedJob.IntentionalExitCode)||client.Id!=proof.Pid||client.StartTime.Ticks!=proof.StartTicks||!string.Equals(Path.GetFullPath(expectedExe),proof.Executable,StringComparison.OrdinalIgnoreCase))return false;
    // Parsing with the flag required rejects profiles that lack it.
    var before=Capture(snapshot.Directory);if(before is null||!Same(snapshot,before))return false;var tree=Parse(snapshot.Bytes);var replacement=(JsonObject)tree.DeepClone();replacement["mumble_has_quit_normally"]=true;
    // Any difference other than the flag aborts, so the rewrite touches nothing else.

@@ -17,7 +17,7 @@ static class FirstRun {
  /// Lowercase hex SHA-256 values, compared case-insensitively with hashes computed during setup.
  /// Any change to the shipped template or server certificate needs the matching constant updated.
  /// </summary>
- internal const string PublicServerSha256 = "c13c9beac6846ff66a006ea2942fe748ac99624afe54cef2dc4e406bc11128e5", TemplateSha256 = "cc9465a455c907f36f4c6652913474cbca5be0081cb92248a02bf6b60e25fc60";
+ internal const string PublicServerSha256 = "eaf374f6463dd8b86ccfd35f4f28d84daef447db4a129fa5ee902fe4bfa28176", TemplateSha256 = "978102499c72b5696f97e0727d87eadd5a7afb654b33be307633684a58d87430";
  /// <summary>
  /// Creates a missing group on demand. A group that exists but is not a JSON object aborts setup
  /// rather than being overwritten.

@@ -15,7 +15,7 @@ internal sealed record LaunchResult(bool HelperStarted, int? HelperPid, bool Gam
 internal static class Bootstrap
 {
     internal const string MumbleSha256 = "3f43b55dd220b03ede3bc55a3ef060750906070c191e9abd3aa36563bac8de71";
-    internal const string ServerCertificateSha256 = "c13c9beac6846ff66a006ea2942fe748ac99624afe54cef2dc4e406bc11128e5";
+    internal const string ServerCertificateSha256 = "eaf374f6463dd8b86ccfd35f4f28d84daef447db4a129fa5ee902fe4bfa28176";
     internal const string ServerHost = "203.0.113.10"; internal const int ServerPort = 64738;
     internal const string PrerequisiteShortcut = "Prerequisites/Install-Visual-C++-x64.url";
     internal static readonly string[] VcDependencies = ["MSVCP140.dll", "MSVCP140_1.dll", "VCRUNTIME140.dll", "VCRUNTIME140_1.dll"];
