@@ -18,4 +18,4 @@ export WINEPREFIX="$PWD/out/wine" WINEDEBUG=-all
 ln -sfn "$PWD/out" "$WINEPREFIX/dosdevices/o:"
 [ "${1:-}" = test ] || exit 0
 publish tests/Tests.csproj out/tests
-xvfb-run -a wine 'O:\tests\Tests.exe'
+xvfb-run -a wine 'O:\tests\Tests.exe' "${@:2}"

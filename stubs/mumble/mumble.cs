@@ -12,21 +12,22 @@ using System.Xml.Linq;
 
 static class Mumble
 {
-  static readonly Label state = new() { Dock = DockStyle.Fill };
   static readonly HashSet<string> flags = [];
   static TcpClient? server;
+  static string href = "";
   [STAThread]
   static int Main(string[] args)
   {
     if (args is not ["--config", var profile, var link]) { Console.Error.WriteLine("Usage: mumble.exe --config <profile> <mumble URL>"); return 2; }
     Uri url = new(link);
+    // The href names the user without the password, as Mumble reports its connection.
+    href = new UriBuilder(url) { Password = "" }.Uri.AbsoluteUri;
     Flag(profile, false);
-    using Form form = new() { Text = "Mumble" };
-    form.Controls.Add(state);
+    using Form form = new();
     form.FormClosed += (_, _) => Flag(profile, true);
     try { server = new TcpClient(url.Host, url.Port); } catch (SocketException) { }
-    Show();
-    new Thread(() => Serve(url, form)) { IsBackground = true }.Start();
+    Show(form);
+    new Thread(() => Serve(form)) { IsBackground = true }.Start();
     Application.Run(form);
     return 0;
   }
@@ -36,11 +37,13 @@ static class Mumble
     json["mumble_has_quit_normally"] = clean;
     File.WriteAllText(profile, json.ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
   }
-  static void Show() => state.Text = (server?.Connected == true ? "connected" : "not connected") + string.Concat(flags.Order().Select(x => ", " + x));
-  static void Serve(Uri url, Form form)
+  /// <summary>
+  /// The window's title shows the state: the server and channel, the connection and the flags set
+  /// over RPC.
+  /// </summary>
+  static void Show(Form form) => form.Text = "Mumble - " + href + (server?.Connected == true ? " - connected" : " - not connected") + string.Concat(flags.Order().Select(x => ", " + x));
+  static void Serve(Form form)
   {
-    // The href names the user without the password, as Mumble reports its connection.
-    string href = new UriBuilder(url) { Password = "" }.Uri.AbsoluteUri;
     while (true)
     {
       using NamedPipeServerStream pipe = new("Mumble", PipeDirection.InOut, 1);
@@ -54,9 +57,9 @@ static class Mumble
         else if (request.Name == "self" && request.Elements().SingleOrDefault()?.Name.LocalName is "mute" or "unmute" or "deaf" or "undeaf" or "starttalking" or "stoptalking")
         {
           string action = request.Elements().Single().Name.LocalName;
-          string on = action.Replace("un", "").Replace("stop", "start");
+          string on = action switch { "unmute" => "mute", "undeaf" => "deaf", "stoptalking" => "starttalking", _ => action };
           if (action == on) flags.Add(on); else flags.Remove(on);
-          form.BeginInvoke(Show);
+          form.BeginInvoke(() => Show(form));
         }
         else reply = new("reply", new XElement("succeeded", "false"));
         pipe.Write(Encoding.UTF8.GetBytes(reply.ToString(SaveOptions.DisableFormatting)));
