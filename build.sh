@@ -18,4 +18,6 @@ export WINEPREFIX="$PWD/out/wine" WINEDEBUG=-all
 ln -sfn "$PWD/out" "$WINEPREFIX/dosdevices/o:"
 [ "${1:-}" = test ] || exit 0
 publish tests/Tests.csproj out/tests
-xvfb-run -a wine 'O:\tests\Tests.exe' "${@:2}"
+wineserver -k || true
+# After a failed test the runtime under Wine has been seen to hang; the bound turns that into a failure.
+timeout 900 xvfb-run -a wine 'O:\tests\Tests.exe' "${@:2}"

@@ -51,7 +51,15 @@ public sealed class VoiceRunTests : IDisposable
     return started[0];
   }
 
-  void Write(string mailbox, string line) => File.WriteAllText(Path.Combine(voice, "voice-" + mailbox + ".txt"), line + "\n");
+  /// <summary>
+  /// Each mailbox is replaced whole, as the game does.
+  /// </summary>
+  void Write(string mailbox, string line)
+  {
+    string temporary = Path.Combine(voice, mailbox + ".tmp");
+    File.WriteAllText(temporary, line + "\n");
+    File.Move(temporary, Path.Combine(voice, "voice-" + mailbox + ".txt"), true);
+  }
   void Join(long generation = 1, long expires = 0) => Write("action", $"ACTION|{epoch}|{generation}|JOIN|{new string('t', 43)}|v7|party:42|{(expires == 0 ? Now + 60 : expires)}");
 
   static T Until<T>(Func<T?> probe, int milliseconds = 20_000) where T : class

@@ -35,9 +35,12 @@ sealed class VoiceRun(Settings settings)
       Thread.Sleep(50);
     }
   }
+  /// <summary>
+  /// Shared access lets the game replace a mailbox while it is being read.
+  /// </summary>
   string? Line(string name)
   {
-    try { return File.ReadAllText(Path.Combine(directory, name)).TrimEnd('\r', '\n'); }
+    try { using StreamReader reader = new(new FileStream(Path.Combine(directory, name), FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete)); return reader.ReadToEnd().TrimEnd('\r', '\n'); }
     catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { return null; }
   }
   /// <summary>
