@@ -1,4 +1,6 @@
 using System.Diagnostics;
+using System.Security.Cryptography;
+using System.Text;
 using NordaRix;
 using Xunit;
 
@@ -13,6 +15,17 @@ public class LauncherTests
     Assert.True(play.WaitForExit(60_000));
     Assert.Equal(1, play.ExitCode);
     Assert.Equal("Galnolio Crown could not start: The voice client does not match this package. Extract the original package again.", error.Trim());
+  }
+
+  [Fact]
+  public void PlayIsRefusedWhileAnotherRunHoldsTheGameFolder()
+  {
+    string root = Bootstrap.FromBaseDirectory(Path.Combine(Package.Root, "WeltaRio", "portable-helper")).GameRoot;
+    using Mutex held = new(true, @"Local\MeldeRia-" + Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(root.ToUpperInvariant())))[..24]);
+    using var play = Package.Start(Path.Combine(Package.Root, "WeltaRio", "portable-helper", "Play.exe"), "--validate-only");
+    Assert.Equal("Galnolio Crown could not start: The game launcher is already preparing this folder. Please wait.", play.StandardError.ReadToEnd().Trim());
+    Assert.True(play.WaitForExit(60_000));
+    held.ReleaseMutex();
   }
 
   [Fact]
