@@ -9,7 +9,7 @@ public class LauncherTests
   [Fact]
   public void ValidateOnlyFromThePackageStopsAtThePinnedVoiceClient()
   {
-    using var play = Package.Start(Path.Combine(Package.Root, "WeltaRio", "portable-helper", "Play.exe"), "--validate-only");
+    using var play = Package.Start(Path.Combine(Package.Portable, "Play.exe"), "--validate-only");
     string error = play.StandardError.ReadToEnd();
     // A message box would keep Play open past the wait.
     Assert.True(play.WaitForExit(60_000));
@@ -20,9 +20,9 @@ public class LauncherTests
   [Fact]
   public void PlayIsRefusedWhileAnotherRunHoldsTheGameFolder()
   {
-    string root = Bootstrap.FromBaseDirectory(Path.Combine(Package.Root, "WeltaRio", "portable-helper")).GameRoot;
+    string root = Bootstrap.FromBaseDirectory(Package.Portable).GameRoot;
     using Mutex held = new(true, @"Local\MeldeRia-" + Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(root.ToUpperInvariant())))[..24]);
-    using var play = Package.Start(Path.Combine(Package.Root, "WeltaRio", "portable-helper", "Play.exe"), "--validate-only");
+    using var play = Package.Start(Path.Combine(Package.Portable, "Play.exe"), "--validate-only");
     Assert.Equal("Galnolio Crown could not start: The game launcher is already preparing this folder. Please wait.", play.StandardError.ReadToEnd().Trim());
     Assert.True(play.WaitForExit(60_000));
     held.ReleaseMutex();
@@ -31,7 +31,7 @@ public class LauncherTests
   [Fact]
   public void ValidatePassesBehindThePinAndRefusesAMissingGameOrRuntime()
   {
-    Bootstrap.Validate(Bootstrap.FromBaseDirectory(Path.Combine(Package.Root, "WeltaRio", "portable-helper")), Package.MumbleSha256);
+    Bootstrap.Validate(Bootstrap.FromBaseDirectory(Package.Portable), Package.MumbleSha256);
     Layout layout = Package.Layout();
     string system = Directory.CreateDirectory(Path.Combine(layout.GameRoot, "system")).FullName;
     foreach (string dll in Bootstrap.VcDependencies.Skip(1)) File.WriteAllText(Path.Combine(system, dll), "");

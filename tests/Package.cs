@@ -13,6 +13,7 @@ using Xunit;
 static class Package
 {
   public static readonly string Root = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "package"));
+  public static readonly string Portable = Path.Combine(Root, "WeltaRio", "portable-helper");
   public static readonly string Mumble = Path.Combine(Root, "WeltaRio", "client", "mumble.exe");
   public static string MumbleSha256 => Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(Mumble))).ToLowerInvariant();
   [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)] static extern bool CreateHardLink(string link, string existing, nint attributes);

@@ -89,7 +89,8 @@ sealed class VoiceRun(Settings settings)
     Leave();
     using (FileStream stream = File.OpenRead(settings.MumbleExecutable))
       if (!Convert.ToHexString(SHA256.HashData(stream)).Equals(settings.MumbleSha256, StringComparison.OrdinalIgnoreCase)) throw new VoiceSetupException();
-    // The origin is captured before Mumble starts and marks its profile as not cleanly closed.
+    // The origin is captured before Mumble starts, since Mumble marks its profile as not cleanly
+    // closed while it runs.
     ControlledExitProfile.Origin? origin = ControlledExitProfile.CaptureOrigin(directory);
     OwnedJob owned = new();
     if (origin is not null) owned.SetLaunchOrigin(origin);
