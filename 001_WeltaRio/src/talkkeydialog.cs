@@ -51,7 +51,7 @@ sealed class TalkKeyDialog : Form
     confirmed = new() { Left = 16, Top = 261, Width = 488, Height = 24, Text = "I checked that this key or chord is unused in my game." }; confirmed.CheckedChanged += (_, _) => UpdateSave(); Controls.Add(confirmed);
     // Save re-checks confirmation and conflicts against a fresh read. On failure the dialog stays
     // open with save re-evaluated.
-    save = new() { Left = 16, Top = 302, Width = 142, Height = 31, Text = "Save binding", Enabled = false }; save.Click += (_, _) => { try { keys.Save(candidate, confirmed.Checked); DialogResult = DialogResult.OK; Close(); } catch { warning.Text = "Cannot save this binding. Review game keys and choose again."; UpdateSave(); } };
+    save = new() { Left = 16, Top = 302, Width = 142, Height = 31, Text = "Save binding", Enabled = false }; save.Click += (_, _) => { try { keys.Save(candidate, confirmed.Checked); DialogResult = DialogResult.OK; Close(); } catch { UpdateSave(); warning.Text = "Cannot save this binding. Review game keys and choose again."; } };
     Button clear = new() { Left = 170, Top = 302, Width = 142, Height = 31, Text = "Clear binding" }; clear.Click += (_, _) => { try { keys.Save(null, false); DialogResult = DialogResult.OK; Close(); } catch { warning.Text = "Cannot save the private voice preference."; } };
     Button close = new() { Left = 324, Top = 302, Width = 180, Height = 31, Text = "Cancel", DialogResult = DialogResult.Cancel };
     Controls.Add(save); Controls.Add(clear); Controls.Add(close); CancelButton = close;
