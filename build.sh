@@ -5,13 +5,13 @@ set -euo pipefail
 cd "$(dirname "$0")"
 pkg=out/package
 publish() { dotnet publish "$1" -c Release -o "$2" -nologo -v quiet -clp:ErrorsOnly -p:PublishDir="$2/"; }
-publish 002_NordaRix/Play.csproj "$pkg/WeltaRio/portable-helper"
-publish 001_WeltaRio/WeltaRioHelper.csproj "$pkg/WeltaRio/portable-helper"
+publish NordaRix/Play.csproj "$pkg/WeltaRio/portable-helper"
+publish WeltaRio/WeltaRioHelper.csproj "$pkg/WeltaRio/portable-helper"
 publish stubs/GodsWar/GodsWar.csproj "$pkg"
 publish stubs/VoiceServer/VoiceServer.csproj "$pkg"
 publish stubs/mumble/mumble.csproj "$pkg/WeltaRio/client"
 cp -r stubs/Localization "$pkg/"
-mkdir -p "$pkg/WeltaRio/FirstRun" && cp 001_WeltaRio/FirstRun/* "$pkg/WeltaRio/FirstRun/"
+mkdir -p "$pkg/WeltaRio/FirstRun" && cp WeltaRio/FirstRun/* "$pkg/WeltaRio/FirstRun/"
 # Wine shows the root of Z: as a reparse point, which the programs refuse, so the prefix maps O: onto out/.
 export WINEPREFIX="$PWD/out/wine" WINEDEBUG=-all
 [ -d "$WINEPREFIX/drive_c/windows" ] || wineboot -i >/dev/null 2>&1
