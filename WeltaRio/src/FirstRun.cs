@@ -30,7 +30,7 @@ static class FirstRun {
  /// certificate's public key is rejected.
  /// </summary>
  internal static X509Certificate2 LoadIdentity(string value){var raw=Convert.FromBase64String(value);try{var c=X509CertificateLoader.LoadPkcs12(raw,string.Empty,X509KeyStorageFlags.EphemeralKeySet);try{using var p=c.GetRSAPrivateKey();using var pub=c.GetRSAPublicKey();if(p==null||pub==null||!p.ExportRSAPublicKey().AsSpan().SequenceEqual(pub.ExportRSAPublicKey()))throw new InvalidDataException("Existing identity has no matching RSA key");return c;}catch{c.Dispose();throw;}}finally{CryptographicOperations.ZeroMemory(raw);} }
- static string NewRecipientIdentity(){
+ static string NewIdentity(){
   using var rsa=RSA.Create(2048);
   var request=new CertificateRequest("CN=WeltaRio Device",rsa,HashAlgorithmName.SHA256,RSASignaturePadding.Pkcs1);
   request.CertificateExtensions.Add(new X509BasicConstraintsExtension(false,false,0,true));
@@ -58,7 +58,7 @@ static class FirstRun {
   createdIdentity=string.IsNullOrEmpty(certificate);
   // An existing certificate is loaded only to prove it is usable, then disposed. It is never
   // replaced.
-  if(createdIdentity)profile["certificate"]=NewRecipientIdentity();else{using var ignored=LoadIdentity(certificate!);}
+  if(createdIdentity)profile["certificate"]=NewIdentity();else{using var ignored=LoadIdentity(certificate!);}
   // Forced on every run, for new and existing profiles alike. The stored path uses forward
   // slashes.
   Set(profile,"misc","database_location",Path.Combine(privateVoiceDirectory,"mumble-world1-v1.sqlite").Replace('\\','/'));

@@ -125,10 +125,10 @@ static partial class Wire
                 long.TryParse(fields[3], out var sequence) &&
                 sequence >= 0 &&
                 bit(fields[4]) &&
-                long.TryParse(fields[5], out var age) &&
-                age <= now &&
-                now - age <= 10 =>
-                    age >= 0,
+                long.TryParse(fields[5], out var stamp) &&
+                stamp <= now &&
+                now - stamp <= 10 =>
+                    stamp >= 0,
             "MUTE" or "DEAF" => fields.Length == 2 && bit(fields[1]),
             "LEAVE" => fields.Length == 1,
             "CONFIGURE" => fields.Length == 1,
