@@ -29,8 +29,7 @@ sealed class TalkKeyDialog : Form
     Controls.Add(new Label { Left = 16, Top = 15, Width = 488, Height = 28, Text = "Current talk key: " + keys.Label });
     Controls.Add(new Label { Left = 16, Top = 47, Width = 488, Height = 49, Text = "No talk key is assigned by default. Game input is never remapped.\nChoose a key or chord that you know is unused in your game." });
     Button capButton = new() { Left = 16, Top = 103, Width = 135, Height = 28, Text = "Capture key / chord" };
-    TextBox captureBox = new() { Left = 161, Top = 105, Width = 343, Height = 25, ReadOnly = true, Text = "Click Capture, then press a key" };
-    capture = captureBox;
+    capture = new() { Left = 161, Top = 105, Width = 343, Height = 25, ReadOnly = true, Text = "Click Capture, then press a key" };
     capButton.Click += (_, _) => { capturing = true; capture.Text = "Press key or chord here; side mouse buttons also work"; capture.Focus(); };
     // Modifier-only presses are ignored so the user can hold them and then press the main key.
     // Modifier bits are Ctrl 1, Alt 2, Shift 4.

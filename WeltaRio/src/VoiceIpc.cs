@@ -36,7 +36,7 @@ internal static partial class VoiceIpc
 	private static long Generation(string value)
 	{
 		// The value is held in a long but capped at int.MaxValue, and negatives are rejected.
-		if (!long.TryParse(value, out var result) || result is < 0 or > 2147483647)
+		if (!long.TryParse(value, out var result) || result is < 0 or > int.MaxValue)
 			throw new InvalidDataException("Invalid voice generation");
 
 		return result;
